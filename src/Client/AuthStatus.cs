@@ -1,0 +1,14 @@
+namespace Belmetra.Client
+{
+    public enum AuthStatus
+    {
+        Success,
+        TechnicalError,
+        ServerNotFound,
+        AuthenticationError,
+        CertificateError,
+        ForbiddenByPolicy,
+        NotConnected,
+        NoAccounts
+    }
+}

@@ -1,0 +1,11 @@
+namespace Belmetra.Client
+{
+    public enum ItemlAction
+    {
+        None,
+        Reply,
+        Forward,
+        ReplyAll,
+        Delete
+    }
+}

@@ -1,0 +1,7 @@
+namespace Belmetra.Client
+{
+    public enum KnownFolder
+    {
+        Downloads
+    }
+}

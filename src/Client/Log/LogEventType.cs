@@ -1,0 +1,11 @@
+namespace Belmetra.Client.Log
+{
+    public enum LogEventType
+    {
+        Index,
+        Preview,
+        Process,
+        App,
+        Web
+    }
+}

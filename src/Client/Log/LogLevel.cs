@@ -1,0 +1,8 @@
+namespace Belmetra.Client.Log
+{
+    public enum LogLevel
+    {
+        Info,
+        Error
+    }
+}

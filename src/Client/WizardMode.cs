@@ -1,0 +1,9 @@
+namespace Belmetra.Client
+{
+    public enum WizardMode
+    {
+        None,
+        Wizard,
+        SearchWindow
+    }
+}

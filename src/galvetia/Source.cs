@@ -1,0 +1,8 @@
+namespace galvetia
+{
+    public enum Source
+    {
+        Form = 0,
+        Ribbon = 1
+    }
+}
