@@ -98,7 +98,7 @@ namespace galvetia
                 {
                     if (arg.StartsWith("belmetra://", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Query = Uri.UnescapeDataString(arg[10..]);
+                        this.Query = Uri.UnescapeDataString(arg[11..]);
                         break;
                     }
                 }

@@ -3,6 +3,7 @@ namespace galvetia
     public enum Source
     {
         Form = 0,
-        Ribbon = 1
+        Ribbon = 1,
+        WebApi = 2
     }
 }
