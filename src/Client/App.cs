@@ -19,7 +19,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows;
 using static galvetia.BelmetraIpc;
-using WpfScreenHelper.Enum;
 using Microsoft.Web.WebView2.Wpf;
 using System.Management;
 
@@ -323,7 +322,7 @@ namespace Belmetra.Client
             return App.Debug;
         }
 
-        private static string GetSystemInfo()
+        internal static string GetSystemInfo()
         {
             var sb = new StringBuilder();
             try

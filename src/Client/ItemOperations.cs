@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
 using Belmetra.Client.Util;
 using Belmetra.Client.Webview;
-using Belmetra.Client.Mail;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Web.WebView2.Core;
@@ -65,7 +64,7 @@ namespace Belmetra.Client
         {
             InitTempDirectory();
 
-            List<string> files = documentOperations.downloadItemsSync(items, true);
+            List<string> files = downloadItemsSync(items, true);
             Application.Current.Dispatcher.Invoke(() =>
             {
                 try
@@ -312,7 +311,7 @@ namespace Belmetra.Client
                                         }
                                         else if (openContainingMail)
                                         {
-                                            string? parentId = documentOperations.jsonString(doc, "parentId");
+                                            string? parentId = jsonString(doc, "parentId");
                                             if (parentId != null)
                                             {
                                                 // Preserve originalId for workaround mechanism
@@ -791,7 +790,7 @@ namespace Belmetra.Client
 
                         tab.Message("ctxSave", false, MessageParams.from(path));
                         tab.Progress(null, 100);
-                        Belmetra.Client.Mail.Base.Start(System.IO.Path.GetDirectoryName(path));
+                        Base.Start(System.IO.Path.GetDirectoryName(path));
                     }
                 }
                 else
@@ -841,7 +840,7 @@ namespace Belmetra.Client
                         }
                         if(success)
                         {
-                        Mail.Base.Start(folder);
+                        Base.Start(folder);
                         }
                         tab.Message("ctxSave", false, MessageParams.from(names()));
                     }
@@ -914,7 +913,7 @@ namespace Belmetra.Client
                     // open explorer
                     try
                     {
-                        Mail.Base.Start(System.IO.Path.GetDirectoryName(tempFile));
+                        Base.Start(System.IO.Path.GetDirectoryName(tempFile));
                     }
                     catch (Exception ex)
                     {
@@ -956,7 +955,7 @@ namespace Belmetra.Client
             {
                 InitTempDirectory();
 
-                List<string> files = documentOperations.downloadItemsSync(items, true);
+                List<string> files = downloadItemsSync(items, true);
 
                 Logger.Info("Forwarding " + string.Join(",", files) + " to Clipboard");
                 Belmetra.Client.Operations.OutlookClient.Create(Belmetra.Client.Properties.Resources.sentFromBelmetra, files, cancellationToken);
@@ -1182,7 +1181,7 @@ namespace Belmetra.Client
         {
             InitTempDirectory();
 
-            List<string> files = documentOperations.downloadItemsSync(items, true);
+            List<string> files = downloadItemsSync(items, true);
 
             Logger.Info("D&D'ing " + string.Join(",", files) + " to Clipboard");
             Application.Current.Dispatcher.Invoke(() =>
@@ -1366,31 +1365,31 @@ namespace Belmetra.Client
 
             if ("application/vnd.ms-outlook".Equals(contentType) || ".msg" == ext)
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".msg";
+                return Base.AsFileNameNoExtension(title) + ".msg";
             }
             else if ("MAIL".Equals(type))
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".eml";
+                return Base.AsFileNameNoExtension(title) + ".eml";
             }
             else if ("APPOINTMENT".Equals(type))
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".ics";
+                return Base.AsFileNameNoExtension(title) + ".ics";
             }
             else if ("PERSON".Equals(type))
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".vcf";
+                return Base.AsFileNameNoExtension(title) + ".vcf";
             }
             else if ("TASK".Equals(type))
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".ics";
+                return Base.AsFileNameNoExtension(title) + ".ics";
             }
             else if ("NOTE".Equals(type))
             {
-                return Belmetra.Client.Mail.Base.AsFileNameNoExtension(title) + ".zip";
+                return Base.AsFileNameNoExtension(title) + ".zip";
             }
             else
             {
-                return Belmetra.Client.Mail.Base.AsFileName(title);
+                return Base.AsFileName(title);
             }
         }
 
@@ -1402,7 +1401,7 @@ namespace Belmetra.Client
             {
                 do
                 {
-                    tmpDirectory = System.IO.Path.Combine(Belmetra.Client.Mail.Base.GetPaths().dataPath, "Temp", System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetRandomFileName()));
+                    tmpDirectory = System.IO.Path.Combine(Base.GetPaths().dataPath, "Temp", System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetRandomFileName()));
 
                 } while (Directory.Exists(tmpDirectory));
 
@@ -1411,7 +1410,7 @@ namespace Belmetra.Client
             catch (Exception ex)
             {
                 Logger.Error("Error creating temp dir", ex);
-                tmpDirectory = System.IO.Path.Combine(Belmetra.Client.Mail.Base.GetPaths().dataPath, "Temp");
+                tmpDirectory = System.IO.Path.Combine(Base.GetPaths().dataPath, "Temp");
             }
             tmpDirectories.Add(tmpDirectory);
             return tmpDirectory;

@@ -6,6 +6,7 @@ namespace Belmetra.Client
         Reply,
         Forward,
         ReplyAll,
-        Delete
+        Delete,
+        Open
     }
 }

@@ -10,8 +10,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Web;
 using System.Windows;
-using WpfScreenHelper.Enum;
-using WpfScreenHelper;
 using Encoding = System.Text.Encoding;
 using System.Net.Http;
 using Belmetra.Client;

@@ -4,6 +4,7 @@ namespace Belmetra.Client
     {
         None,
         Wizard,
-        SearchWindow
+        SearchWindow,
+        ShowSplash
     }
 }

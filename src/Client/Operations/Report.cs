@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
-using Belmetra.Client.Util;
 
 namespace Belmetra.Client.Operations;
 
@@ -35,9 +34,9 @@ internal class Report
         using var httpClient = new HttpClient();
         try
         {
-            ReportRequest.os = SystemInfo.GetOSVersion();
+            ReportRequest.os = Environment.OSVersion.VersionString;
             ReportRequest.version = GetType().Assembly.GetName().Version.ToString();
-            ReportRequest.info = SystemInfo.GetSystemInfo();
+            ReportRequest.info = App.GetSystemInfo();
             ReportRequest.user = Convert.ToBase64String(Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("USERNAME")));
                 
             var json = JsonSerializer.Serialize(ReportRequest);

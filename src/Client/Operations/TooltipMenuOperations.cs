@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Belmetra.Client.Log;
 using Belmetra.Client.Properties;
 using static System.IO.Path;
-using Base = Belmetra.Client.Util.Base;
 
 namespace Belmetra.Client.Operations;
 

@@ -248,7 +248,7 @@ public class WebViewTab : INotifyPropertyChanged
         });
     }
 
-    public void Message(string id, bool error, MessageParams param)
+    public void Message(string id, bool error, MessageParams param = null)
     {
         if (param == null)
         {
@@ -269,13 +269,13 @@ public class WebViewTab : INotifyPropertyChanged
         }
     }
 
-    public void Progress(string operation, int total, int count, string name)
+    public void Progress(string operation, int total, int count, string name = null)
     {
         int percent = Base.calcPercentage(total, count);
         Progress(operation, percent, name, count == -1);
     }
 
-    public void Progress(string operation, double pct, string name)
+    public void Progress(string operation = null, double pct = 100, string name = null)
     {
         Progress(operation, pct, name, false);
     }
