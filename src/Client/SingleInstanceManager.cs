@@ -57,11 +57,7 @@ namespace Belmetra.Client
             {
                 using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
                 client.Connect(3000);
-                byte[] payload = Encoding.UTF8.GetBytes(string.Join("\0", args));
-                byte[] lengthPrefix = BitConverter.GetBytes(payload.Length);
-                client.Write(lengthPrefix, 0, lengthPrefix.Length);
-                client.Write(payload, 0, payload.Length);
-                client.Flush();
+                galvetia.BelmetraIpc.WriteArgs(client, args);
             }
             catch (Exception ex)
             {

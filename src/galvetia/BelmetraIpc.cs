@@ -61,15 +61,7 @@ namespace galvetia
                     ".", PipeName, System.IO.Pipes.PipeDirection.Out);
                 // 1s timeout: the instance is already running, so it should be ready immediately.
                 client.Connect(1000);
-                // Arguments are joined with NUL characters and encoded as UTF-8. The 4-byte length
-                // prefix comes from BitConverter in the machine's byte order, so the reader must
-                // frame the message the same way. For example, ["--query=x"] gives a 9-byte
-                // payload after a prefix holding 9.
-                byte[] payload = Encoding.UTF8.GetBytes(string.Join("\0", args));
-                byte[] lengthPrefix = BitConverter.GetBytes(payload.Length);
-                client.Write(lengthPrefix, 0, lengthPrefix.Length);
-                client.Write(payload, 0, payload.Length);
-                client.Flush();
+                WriteArgs(client, args);
                 return true;
             }
             catch (Exception ex)
@@ -78,6 +70,22 @@ namespace galvetia
                 Log.Error("BelmetraIpc: direct pipe send failed, falling back to RunBelmetra", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Writes one message as the running instance reads it.
+        /// </summary>
+        public static void WriteArgs(Stream pipe, string[] args)
+        {
+            // Arguments are joined with NUL characters and encoded as UTF-8. The 4-byte length
+            // prefix comes from BitConverter in the machine's byte order, so the reader must
+            // frame the message the same way. For example, ["--query=x"] gives a 9-byte
+            // payload after a prefix holding 9.
+            byte[] payload = Encoding.UTF8.GetBytes(string.Join("\0", args));
+            byte[] lengthPrefix = BitConverter.GetBytes(payload.Length);
+            pipe.Write(lengthPrefix, 0, lengthPrefix.Length);
+            pipe.Write(payload, 0, payload.Length);
+            pipe.Flush();
         }
 
         public class BelmetraParams
