@@ -17,7 +17,6 @@ namespace Belmetra.Client
     {
         public WebViewOperations model;
         private readonly TooltipMenuOperations tooltipMenu;
-        private readonly HotkeyOperations hotkeyOperations;
         private bool exiting;
 
         public MainWindow(string url, WizardMode wizard, LogModel logModel)
@@ -27,8 +26,7 @@ namespace Belmetra.Client
             DataContext = model;
             CookieManager.LoadCookies();
             tooltipMenu = new TooltipMenuOperations(this);
-            hotkeyOperations = new HotkeyOperations(this);
-            hotkeyOperations.Register(App.Policy.Hotkey);
+            new HotkeyOperations(this).Register(App.Policy.Hotkey);
             SizeChanged += (s, e) => model.SelectedTab?.recalcBounds();
             Closing += MainWindow_Closing;
 

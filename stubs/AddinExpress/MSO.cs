@@ -35,9 +35,6 @@ namespace AddinExpress.MSO
         public bool RegisterForAllUsers { get; set; }
         public ADXOfficeHostApp SupportedApps { get; set; }
 
-        /// <summary>The Outlook Application object the host connected the module to.</summary>
-        public object HostApplication { get; private set; }
-
         public virtual IContainer GetContainer()
         {
             return null;
@@ -66,7 +63,6 @@ namespace AddinExpress.MSO
         /// </summary>
         public void ConnectToHost(object application, object explorer)
         {
-            HostApplication = application;
             foreach (var manager in formsManagers)
                 manager.CreateForms(application, explorer);
         }

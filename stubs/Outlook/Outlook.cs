@@ -11,8 +11,6 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlExchangeStoreType
     {
-        olPrimaryExchangeMailbox = 0,
-        olExchangeMailbox = 1,
         olExchangePublicFolder = 2,
         olNotExchange = 3,
         olAdditionalExchangeMailbox = 4
