@@ -112,6 +112,8 @@ namespace Belmetra.Client
 
         public void ShowReport()
         {
+            App.Minimize = false;
+            UnHide();
             model.SelectedTab?.ShowReport();
         }
 

@@ -1,6 +1,6 @@
 /*
- * Reads one document's metadata from the server's documents API, with the cookies that
- * CookieManager holds, and works out where an item lies on this machine.
+ * Reads one document's metadata from the server's documents API, with the tab's cookies synced
+ * into CookieManager first, and works out where an item lies on this machine.
  */
 using System.Net;
 using System.Net.Http;
@@ -12,10 +12,12 @@ namespace Belmetra.Client.Operations
 {
     public class DocumentOperations
     {
+        private readonly WebViewTab tab;
         private readonly CancellationToken token;
 
         public DocumentOperations(WebViewTab tab, CancellationToken token)
         {
+            this.tab = tab;
             this.token = token;
         }
 
@@ -25,6 +27,7 @@ namespace Belmetra.Client.Operations
             string url = WebViewOperations.DocUrl("/api/v1/documents/{id}", new Dictionary<string, object> { { "id", id } });
             try
             {
+                await CookieManager.SyncFromWebView2(tab, Base.GetServerUrl(), token).ConfigureAwait(false);
                 var container = new CookieContainer();
                 foreach (Cookie cookie in CookieManager.GetCookies(url))
                 {

@@ -69,8 +69,12 @@ internal static class OutlookClient
                 Logger.Info($"Outlook {type} '{title}' not found by ID {entryId} nor in folder {path}");
                 return false;
             }
-            Apply(item, action);
             success = true;
+            if (!Apply(item, action))
+            {
+                Logger.Info($"Outlook {type} '{title}' is not shown by Outlook here");
+                return false;
+            }
             return true;
         }
         finally
@@ -169,7 +173,8 @@ internal static class OutlookClient
         return null;
     }
 
-    private static void Apply(object item, ItemlAction action)
+    /// <summary>Shows or acts on a mail or appointment; false for any other item.</summary>
+    private static bool Apply(object item, ItemlAction action)
     {
         if (item is MailItem mail)
         {
@@ -181,6 +186,7 @@ internal static class OutlookClient
                 case ItemlAction.Delete: mail.Delete(); break;
                 default: mail.Display(); break;
             }
+            return true;
         }
         else if (item is AppointmentItem appointment)
         {
@@ -188,6 +194,8 @@ internal static class OutlookClient
                 appointment.Delete();
             else
                 appointment.Display();
+            return true;
         }
+        return false;
     }
 }

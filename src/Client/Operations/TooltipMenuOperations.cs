@@ -49,7 +49,11 @@ internal class TooltipMenuOperations
         {
             if (((MouseEventArgs)e!).Button == MouseButtons.Right)
                 ni.ContextMenuStrip.Show();
-            else mainWindow.UnHide();
+            else
+            {
+                App.Minimize = false;
+                mainWindow.UnHide();
+            }
         };
         this.mainWindow = mainWindow;
     }
