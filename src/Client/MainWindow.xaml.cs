@@ -1,7 +1,8 @@
 /*
  * The client's main window: the web UI in WebView2 tabs below a tab strip, a tray menu and the
  * global hotkey. Closing hides it to the tray unless the settings say to exit. Searches from the
- * command line or from another instance are posted to the selected tab's page.
+ * command line or from another instance are posted to the selected tab's page. In the fat client
+ * the first tab waits for the local index to answer, with the connecting texts shown meanwhile.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -42,11 +43,19 @@ namespace Belmetra.Client
             {
                 Show();
             }
-            AddFirstTab();
+            AddFirstTab(url);
         }
 
-        private async void AddFirstTab()
+        /// <summary>In the fat client, waits off the UI thread for the local index to answer before the first navigation.</summary>
+        private async void AddFirstTab(string url)
         {
+            if (Base.IsFatClient())
+            {
+                ConnectingHeader.Text = Properties.Resources.connectingHeader;
+                ConnectingMessage.Text = Properties.Resources.connectingMessage.Replace("<br>", "");
+                Connecting.Visibility = Visibility.Visible;
+                await Task.Run(() => ConnectionChecker.WaitUntilUp(url));
+            }
             var tab = await model.Add();
             if (tab != null)
             {
@@ -57,6 +66,7 @@ namespace Belmetra.Client
         private void FirstTab_Rendered(object sender, EventArgs e)
         {
             ((WebViewTab)sender).Rendered -= FirstTab_Rendered;
+            Connecting.Visibility = Visibility.Collapsed;
             var searchParams = App.SearchParams;
             if (searchParams == null)
             {
@@ -105,6 +115,11 @@ namespace Belmetra.Client
 
         public void ShowSettings()
         {
+            if (!Base.SettingsEnabled())
+            {
+                Logger.Info("Settings are disabled by policy");
+                return;
+            }
             App.Minimize = false;
             UnHide();
             model.SelectedTab?.ShowSettings();

@@ -5,7 +5,8 @@
  * each show or update the connecting window, which is created once together with a tray menu, and
  * the check is retried after one second. The window and menu are touched only through
  * Application.Current.Dispatcher. If this ran on the UI thread, the blocking waits would stop that
- * window from repainting between passes.
+ * window from repainting between passes. WaitUntilUp waits the same way for a given server with no
+ * window, for the fat client's main window and its local index.
  */
 using System;
 using System.Windows;
@@ -130,5 +131,27 @@ namespace Belmetra.Client.Webview
             });
         }
 
+
+        /// <summary>Blocks until server's /up returns a success status, trying once a second with no attempt limit.</summary>
+        public static void WaitUntilUp(string server)
+        {
+            while (true)
+            {
+                try
+                {
+                    var response = httpClient.GetAsync(server + "/up").Result;
+                    Logger.Info($"Server {server} is up: {response.IsSuccessStatusCode}: {response.StatusCode}");
+                    if (response.IsSuccessStatusCode)
+                    {
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Info($"Server {server} is not up yet: {ex.Message}");
+                }
+                Task.Delay(1000).Wait();
+            }
+        }
     }
 }
