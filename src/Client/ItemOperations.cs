@@ -1264,7 +1264,7 @@ namespace Belmetra.Client
 
         }
 
-        private CookieContainer cookieContainer(string url)
+        internal static CookieContainer cookieContainer(string url)
         {
             CookieContainer container = new CookieContainer();
 

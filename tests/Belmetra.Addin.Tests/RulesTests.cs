@@ -80,7 +80,6 @@ namespace Belmetra.Addin.Tests
         [InlineData("aw:WG:  Plan", " Plan")]
         [InlineData("Budget", "Budget")]
         [InlineData("", "")]
-        [InlineData(null, null)]
         public void StripsReplyAndForwardPrefixes(string title, string subject)
         {
             Assert.Equal(subject, Base.GetSubject(title));

@@ -2,7 +2,6 @@
  * Reads one document's metadata from the server's documents API, with the tab's cookies synced
  * into CookieManager first, and works out where an item lies on this machine.
  */
-using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using Belmetra.Client.Util;
@@ -28,12 +27,7 @@ namespace Belmetra.Client.Operations
             try
             {
                 await CookieManager.SyncFromWebView2(tab, Base.GetServerUrl(), token).ConfigureAwait(false);
-                var container = new CookieContainer();
-                foreach (Cookie cookie in CookieManager.GetCookies(url))
-                {
-                    container.Add(cookie);
-                }
-                using var handler = new HttpClientHandler { UseCookies = true, CookieContainer = container, AllowAutoRedirect = false };
+                using var handler = new HttpClientHandler { UseCookies = true, CookieContainer = ItemOperations.cookieContainer(url), AllowAutoRedirect = false };
                 using var client = new HttpClient(handler);
                 using var response = await client.GetAsync(url, token).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
