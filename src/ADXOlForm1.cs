@@ -227,6 +227,8 @@ namespace Belmetra
                             Topic = mailItem.Subject;
                         }
                     }
+                    if (Marshal.IsComObject(inspector))
+                        Marshal.ReleaseComObject(inspector);
                 }
                 if (Topic != null)
                 {
@@ -380,7 +382,7 @@ namespace Belmetra
         {
             try
             {
-                string email = string.Empty;
+                string email = exchangeAddress;
                 var recipient = session.CreateRecipient(exchangeAddress);
                 try
                 {
@@ -418,8 +420,6 @@ namespace Belmetra
                     email = entryUser.PrimarySmtpAddress;
                     Marshal.ReleaseComObject(entryUser);
                 }
-
-                Marshal.ReleaseComObject(recipient);
             }
             return email;
         }
@@ -427,6 +427,10 @@ namespace Belmetra
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                BelmetraIpc.Search -= BelmetraIpc_Search;
+            }
             if(disposing && (this.components != null))
             {
                 this.components.Dispose();

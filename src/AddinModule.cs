@@ -80,6 +80,10 @@ namespace Belmetra
 			try
 			{
 				List<string> history = SearchHistory.GetAllQueriesFromRegistry();
+				foreach (ADXRibbonItem old in cbSearchRibbon.Items)
+				{
+					old.Dispose();
+				}
 				cbSearchRibbon.Items.Clear();
 				foreach (string s in history)
 				{
@@ -440,8 +444,9 @@ namespace Belmetra
 		{
 			try
 			{
-				SearchHistory.SaveSearchQueryToRegistry(this.cbSearchRibbon.Text);
-				belmetraIpc.ExecuteSearch(Source.Ribbon, this.cbSearchRibbon.Text);
+				string query = this.cbSearchRibbon.Text == DEFAULT_TEXT ? "" : this.cbSearchRibbon.Text;
+				SearchHistory.SaveSearchQueryToRegistry(query);
+				belmetraIpc.ExecuteSearch(Source.Ribbon, query);
 				PopulateHistory();
 			}
 			catch (Exception ex)

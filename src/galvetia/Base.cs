@@ -137,10 +137,10 @@ namespace galvetia
     class Base
     {
         /// <summary>
-        /// Matches one or more prefixes, each a listed word followed by a colon with optional
-        /// spaces, ignoring case, and captures the rest: "RE: Fw: Budget" yields "Budget".
+        /// Matches one or more prefixes at the start, each a listed word followed by a colon with
+        /// optional spaces, ignoring case, and captures the rest: "RE: Fw: Budget" yields "Budget".
         /// </summary>
-        static Regex SUBJECT_EXTRACTOR = new Regex(@"(?:(?:RE|FW|AW|WG|SV|VS|Antw|Doorst|VS|VL|REF|TR|R|RIF|I|FS|BLS|TRS|VB|RV|RES|ENC|Odp|PD|ATB|YML)\s?:\s?)+(.*)", RegexOptions.IgnoreCase);
+        static Regex SUBJECT_EXTRACTOR = new Regex(@"^(?:(?:RE|FW|AW|WG|SV|VS|Antw|Doorst|VS|VL|REF|TR|R|RIF|I|FS|BLS|TRS|VB|RV|RES|ENC|Odp|PD|ATB|YML)\s?:\s?)+(.*)", RegexOptions.IgnoreCase);
 
         public static bool IsDarkMode()
         {
@@ -202,8 +202,11 @@ namespace galvetia
                         p.StartInfo = startInfo;
                         p.Start();
 
+                        // Standard error is read alongside, so a child that fills its error pipe
+                        // before closing standard output does not block both processes.
+                        Task<string> errorRead = p.StandardError.ReadToEndAsync();
                         string output = p.StandardOutput.ReadToEnd();
-                        string error = p.StandardError.ReadToEnd();
+                        string error = errorRead.Result;
 
                         p.WaitForExit();
                         int exitCode = p.ExitCode;

@@ -40,7 +40,8 @@ namespace galvetia
                 // The user's SID makes the pipe name unique per Windows account, so requests reach
                 // this user's instance; when no SID is available, the user name with backslashes
                 // replaced is used instead.
-                string userId = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value
+                using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                string userId = identity.User?.Value
                     ?? Environment.UserName.Replace('\\', '_');
                 return "Belmetra_SI_Pipe_belmetra_InstanceIPC_" + userId;
             }
@@ -213,21 +214,21 @@ namespace galvetia
 
         public void ExecuteSearchWithConversation(Source source, string sender, List<string> to, string exclude)
         {
-            try
+            Task.Run(() =>
             {
-                Task.Run(() =>
+                try
                 {
                     // Null or empty recipients are dropped before joining, e.g. ["a@x", "", "b@x"]
                     // becomes "a@x,b@x".
                     var toString = string.Join(",", to.Where(item => !string.IsNullOrEmpty(item)));
                     ExecuteSearchWithConversationCmd(sender, toString, exclude);
-                    Search?.Invoke(this, new SearchEventArgs(source, ""));
-                });
-            }
-            catch (Exception ex)
-            {
-                Log.Error("Error in ExecuteSearchWithConversation", ex);
-            }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Error in ExecuteSearchWithConversation", ex);
+                }
+                Search?.Invoke(this, new SearchEventArgs(source, ""));
+            });
         }
 
         static void ExecuteSearchCmd(string query)

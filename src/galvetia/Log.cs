@@ -70,7 +70,7 @@ namespace galvetia
                 }
                 catch (Exception exx)
                 {
-                    Console.WriteLine($"Error deleting log {path}", exx);
+                    Console.WriteLine($"Error deleting log {path}: {exx}");
                 }
             }
             return path;

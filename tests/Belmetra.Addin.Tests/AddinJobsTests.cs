@@ -1,6 +1,8 @@
+using System.IO;
 using System.Reflection;
 using AddinExpress.MSO;
 using galvetia;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Belmetra.Addin.Tests
@@ -17,6 +19,18 @@ namespace Belmetra.Addin.Tests
             AssertHandedOver("--query=budget 2025");
             Assert.Equal("budget 2025", SearchHistory.GetAllQueriesFromRegistry()[0]);
             Assert.Equal("budget 2025", SearchBox.Items[0]);
+        }
+
+        [Fact]
+        public void ToolbarSearchIsHandedOverWhenBelmetraFillsItsErrorOutput()
+        {
+            var script = Path.Combine((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Belmetra\Desktop", "InstallFolder", null), "belmetra.exe");
+            File.WriteAllText(script, File.ReadAllText(script).Replace("#!/bin/sh\n", "#!/bin/sh\nhead -c 200000 /dev/zero >&2\n"));
+            Start();
+            SearchBox.Text = "noisy";
+            Toolbar("btnSearch").PerformClick();
+
+            AssertHandedOver("--query=noisy");
         }
 
         [Fact]

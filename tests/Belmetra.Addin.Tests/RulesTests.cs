@@ -79,6 +79,7 @@ namespace Belmetra.Addin.Tests
         [InlineData("RE: Fw: Budget", "Budget")]
         [InlineData("aw:WG:  Plan", " Plan")]
         [InlineData("Budget", "Budget")]
+        [InlineData("Call Andre: Budget", "Call Andre: Budget")]
         [InlineData("", "")]
         public void StripsReplyAndForwardPrefixes(string title, string subject)
         {
