@@ -248,7 +248,7 @@ internal class CookieManager
     {
         bool cookiesCleared;
         lock (_lock)
-            cookiesCleared = _cookieCache.Remove(server);
+            cookiesCleared = _cookieCache.Remove(hostAndPort(server));
 
         if (cookiesCleared)
             SaveCookies();

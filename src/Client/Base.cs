@@ -473,7 +473,7 @@ namespace Belmetra.Client
                     RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true);
                     if (key != null)
                     {
-                        key.DeleteValue(valueName);
+                        key.DeleteValue(valueName, false);
                         key.Close();
                     }
 
@@ -552,7 +552,9 @@ namespace Belmetra.Client
                 {
                     key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
                 }
+                using RegistryKey hive = key;
                 key = key.OpenSubKey(path);
+                using RegistryKey subKey = key;
                 if (key != null)
                 {
                     if (key.GetValue(valueName) != null)
@@ -585,9 +587,10 @@ namespace Belmetra.Client
                 {
                     if (!entry.FullName.EndsWith("/")) // Skip directories
                     {
+                        using (Stream entryStream = entry.Open())
                         using (MemoryStream ms = new MemoryStream())
                         {
-                            entry.Open().CopyTo(ms);
+                            entryStream.CopyTo(ms);
                             byte[] fileBytes = ms.ToArray();
                             fileDict.Add(entry.FullName, fileBytes);
                         }
@@ -1020,7 +1023,10 @@ namespace Belmetra.Client
                             RedirectStandardOutput = true,
                             RedirectStandardError = true
                         };
-                        Process.Start(psi).WaitForExit(5000);
+                        using (Process taskkill = Process.Start(psi))
+                        {
+                            taskkill.WaitForExit(5000);
+                        }
                         process.WaitForExit(5000);
                     }
                 }

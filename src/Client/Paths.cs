@@ -184,7 +184,7 @@ namespace Belmetra.Client
         /// </summary>
         public void SetDataLocation(String location)
         {
-            if (Base.empty(App.Policy.SettingsPath))
+            if (App.Policy == null || Base.empty(App.Policy.SettingsPath))
             {
                 Base.SetPathRegistry("Data", location);
             }

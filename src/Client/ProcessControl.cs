@@ -251,6 +251,7 @@ namespace Belmetra.Client
 			{
 				Logger.Info("File does not exist " + process.StartInfo.FileName);
 				MessageBox.Show("Unable to start Belmetra. File does not exist \n"+process.StartInfo.FileName, "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.Yes);
+				running = false;
 				return;
 			}
 			if(!File.Exists(process.StartInfo.WorkingDirectory))
@@ -275,6 +276,7 @@ namespace Belmetra.Client
 			process.PriorityClass = ProcessPriorityClass.BelowNormal;
 			Logger.Info("Started "+ process.StartInfo.FileName );
 			
+			this.process?.Dispose();
 			this.process = process;
 
 		}
@@ -372,6 +374,7 @@ namespace Belmetra.Client
 						catch (Exception e)
 						{
 							Logger.Error("Error in monitor thread ", e);
+							failed = true;
 						}
 
 

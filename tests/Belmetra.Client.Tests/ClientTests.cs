@@ -45,6 +45,15 @@ namespace Belmetra.Client.Tests
         }
 
         [Fact]
+        public void ClearsTheServerItWasGivenAsAUrl()
+        {
+            CookieManager.StoreCookies("https://clear.example:8443/app", new[] { ("sid", "1") });
+            CookieManager.ClearCookies("https://clear.example:8443/app");
+
+            Assert.Equal("", CookieManager.GetCookieHeader("https://clear.example:8443"));
+        }
+
+        [Fact]
         public void RejectsAUrlThatIsNotAbsolute()
         {
             Assert.Throws<ArgumentException>(() => CookieManager.GetCookies("srv.example/api"));

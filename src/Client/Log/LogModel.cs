@@ -216,7 +216,11 @@ public class LogModel
                 // Add the file to the archive
                 var fileName = Path.GetFileName(file);
                 var entryName = entryDir + "/" + fileName;
-                archive.CreateEntryFromFile(file, entryName);
+                using (FileStream source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (Stream entry = archive.CreateEntry(entryName).Open())
+                {
+                    source.CopyTo(entry);
+                }
 
                 // Check the actual memory stream length to ensure it doesn't exceed the limit
                 totalSize = memoryStream.Length;
@@ -254,7 +258,7 @@ public class LogModel
         }
 
         // Get the size of the file after compression.
-        using (FileStream fs = new FileStream(file, FileMode.Open))
+        using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             using (MemoryStream ms = new MemoryStream())
             {

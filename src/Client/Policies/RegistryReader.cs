@@ -29,15 +29,17 @@ namespace Belmetra.Client.Policies
 
         private void read(Policy policy)
         {
-            ReadRegistryKeys(Registry.CurrentUser.OpenSubKey("Software\\Policies\\Belmetra\\Desktop"), policy);
-            ReadRegistryKeys(Registry.LocalMachine.OpenSubKey("Software\\Policies\\Belmetra\\Desktop"), policy);
+            // Later reads win: the user's and machine's own settings first, the policies last.
             ReadRegistryKeys(Registry.CurrentUser.OpenSubKey("Software\\Belmetra\\Desktop"), policy);
             ReadRegistryKeys(Registry.LocalMachine.OpenSubKey("Software\\Belmetra\\Desktop"), policy);
+            ReadRegistryKeys(Registry.CurrentUser.OpenSubKey("Software\\Policies\\Belmetra\\Desktop"), policy);
+            ReadRegistryKeys(Registry.LocalMachine.OpenSubKey("Software\\Policies\\Belmetra\\Desktop"), policy);
         }
 
         private bool ReadRegistryKeys(RegistryKey key, Policy policy)
         {
             bool found = false;
+            using (key)
             if (key != null)
             {
                 var keys = key.GetValueNames();

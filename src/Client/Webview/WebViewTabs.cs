@@ -536,6 +536,8 @@ public class WebViewTab : INotifyPropertyChanged
         webView.WebMessageReceived -= CoreWebView2_WebMessageReceived;
         webView.NavigationCompleted -= CoreWebView2_NavigationCompleted;
         webView.ProcessFailed -= WebView_ProcessFailed;
+        webView.GetDevToolsProtocolEventReceiver("Runtime.consoleAPICalled").DevToolsProtocolEventReceived -= ConsoleMessage;
+        model.Tabs.CollectionChanged -= Tabs_CollectionChanged;
         opsDispatcher?.Dispose();
         Operations?.StopStoreHealthUpdates();
     }
@@ -544,11 +546,10 @@ public class WebViewTab : INotifyPropertyChanged
     {
         try
         {
-            return await Application.Current.Dispatcher.InvokeAsync<List<Cookie>>(() =>
+            return await await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 var result = new List<Cookie>();
-                var awaiter = webView.CookieManager.GetCookiesAsync(url).GetAwaiter();
-                var cookies = awaiter.GetResult();
+                var cookies = await webView.CookieManager.GetCookiesAsync(url);
                 foreach (var cookie in cookies)
                 {
                     if( cookie.Name.Equals("jsessionid", StringComparison.OrdinalIgnoreCase))
@@ -616,10 +617,10 @@ public class AddTabCommand : ICommand
         if (tab != null)
         {
             await WaitForRenderedAsync(tab);
-            isExecuting = false;
-            model.Loading = false;
-            OnCanExecuteChanged();
         }
+        isExecuting = false;
+        model.Loading = false;
+        OnCanExecuteChanged();
     }
 
     private static Task WaitForRenderedAsync(WebViewTab tab)
