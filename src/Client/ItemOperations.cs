@@ -36,7 +36,7 @@ namespace Belmetra.Client
         private readonly Belmetra.Client.Operations.OutlookHealthManager healthManager;
 
 
-        private static string? tmpDirectory;
+        private string? tmpDirectory;
 
         private readonly string operation;
         private readonly DocumentOperations documentOperations;
@@ -122,7 +122,7 @@ namespace Belmetra.Client
             }
         }
 
-        public async Task Open(bool openContainingMail, ItemlAction action)
+        public Task Open(bool openContainingMail, ItemlAction action)
         {
             tab.Progress(operation, items.Count, 0, items.Count == 1 ? items[0].name : null);
             try
@@ -212,7 +212,7 @@ namespace Belmetra.Client
                                     }, null, 0, 200); // Update every 200ms, from 0% to 20%
                                 }
 
-                                Dictionary<string, object> doc = await documentOperations.Document(item.id);
+                                Dictionary<string, object> doc = documentOperations.Document(item.id).Result;
 
                                 if (isSingleItem)
                                 {
@@ -413,6 +413,7 @@ namespace Belmetra.Client
             {
                 tab.Progress(null, 100);
             }
+            return Task.CompletedTask;
         }
 
         private bool IsTeamsInstalled()
@@ -763,11 +764,6 @@ namespace Belmetra.Client
                     if (result == true)
                     {
                         String? path = saveFileDialog.FileName;
-                        if (File.Exists(path))
-                        {
-                            // Delete existing file
-                            System.IO.File.Delete(path);
-                        }
 
                         if (!string.IsNullOrEmpty(items[0].content))
                         {
@@ -785,7 +781,8 @@ namespace Belmetra.Client
                             {
                                 msg_path = downloadItemSync(items[0]);
                             }
-                            System.IO.File.Copy(msg_path, path);
+                            // Overwrites an existing file only once the source is there.
+                            System.IO.File.Copy(msg_path, path, true);
                         }
 
                         tab.Message("ctxSave", false, MessageParams.from(path));
@@ -828,9 +825,13 @@ namespace Belmetra.Client
                             {
                                 file = localFiles[items[i]];
                             }
-                            else
+                            else if (download < results.Count)
                             {
                                 file = results[download++];
+                            }
+                            else
+                            {
+                                continue;
                             }
 
 
@@ -842,7 +843,7 @@ namespace Belmetra.Client
                         {
                         Base.Start(folder);
                         }
-                        tab.Message("ctxSave", false, MessageParams.from(names()));
+                        tab.Message("ctxSave", results.Count < itemsToDo.Count, MessageParams.from(names()));
                     }
                 }
             }
@@ -983,6 +984,7 @@ namespace Belmetra.Client
         {
             bool hasMails = false;
             bool hasFiles = false;
+            bool failed = false;
             List<string> failedItems = new List<string>();
             try
             {
@@ -1006,11 +1008,12 @@ namespace Belmetra.Client
 
                 if (hasFiles)
                 {
-                    MoveToFolderFiles(targetPath);
+                    failed = !MoveToFolderFiles(targetPath);
                 }
             }
             catch (Exception ex)
             {
+                failed = true;
                 Logger.Error("Error selecting folder ", ex);
                 tab.Message(operation, true, MessageParams.from(names()));
             }
@@ -1020,7 +1023,7 @@ namespace Belmetra.Client
                 {
                     tab.Message(operation, true, MessageParams.from(failedItems));
                 }
-                else
+                else if (!failed)
                     tab.Message("ctxMoveToFolder", false, MessageParams.from(names()));
                 tab.Progress(null, 100);
             }
@@ -1031,7 +1034,8 @@ namespace Belmetra.Client
             MoveToFolderFiles(null);
         }
 
-        public void MoveToFolderFiles(string? targetFolderPath)
+        /// <returns>False when no folder was chosen or a file could not be moved.</returns>
+        public bool MoveToFolderFiles(string? targetFolderPath)
         {
             string? targetFolder = targetFolderPath;
             if (string.IsNullOrEmpty(targetFolder))
@@ -1051,11 +1055,12 @@ namespace Belmetra.Client
             if (string.IsNullOrEmpty(targetFolder) || !System.IO.Directory.Exists(targetFolder))
             {
                 Console.WriteLine("Invalid folder path.");
-                return;
+                return false;
             }
 
             int count = items.Count;
             int done = 0;
+            bool moved = true;
 
             foreach (Belmetra.Client.Operations.Item item in items)
             {
@@ -1074,12 +1079,14 @@ namespace Belmetra.Client
                         }
                         catch (Exception ex)
                         {
+                            moved = false;
                             tab.Message(operation, true, MessageParams.from(names()));
                             Logger.Error("Error moving file: " + item.name + " to " + targetPath, ex);
                         }
                     }
                 }
             }
+            return moved;
         }
 
         public List<string> MoveToFolderOutlook()
@@ -1551,7 +1558,7 @@ namespace Belmetra.Client
 
                     // Only reached after all attempts fail (cancellation returns earlier)
                     Logger.Info("Error downloading " + url);
-                    tab.Message(action, true, new MessageParams() { Name = title });
+                    tab?.Message(action, true, new MessageParams() { Name = title });
                     return null;
                 }
             }

@@ -46,6 +46,7 @@ namespace Belmetra.Client.Operations
                     return delegates;
                 }
 
+                using (domain)
                 using (DirectoryEntry? searchRoot = domain.GetDirectoryEntry())
                 {
                     if (searchRoot == null)
@@ -152,7 +153,7 @@ namespace Belmetra.Client.Operations
 
                             Logger.Info($"GetDelegateAccounts: Searching for publicDelegates with filter: {searcher.Filter}");
 
-                            var results = searcher.FindAll();
+                            using var results = searcher.FindAll();
                             Logger.Info($"GetDelegateAccounts: Found {results.Count} mailbox(es) with publicDelegates containing this user");
 
                             foreach (SearchResult result in results)

@@ -41,9 +41,10 @@ public static class ClipboardWorker
             {
                 signal.WaitOne();
                 object toSet = null;
-                WebViewTab tab = nextTab;
+                WebViewTab tab;
                 lock (_lock)
                 {
+                    tab = nextTab;
                     toSet = nextData;
                     nextData = null;
                     lastError = null;
@@ -53,7 +54,8 @@ public static class ClipboardWorker
                 {
                     try
                     {
-                        // Retry several times; another app may hold the clipboard open (CLIPBRD_E_CANT_OPEN)
+                        // Retry several times; another app may hold the clipboard open (CLIPBRD_E_CANT_OPEN).
+                        // The last failure falls through to the error below.
                         for (int attempt = 0; attempt < 10; attempt++)
                         {
                             try
@@ -61,7 +63,7 @@ public static class ClipboardWorker
                                 Clipboard.SetDataObject(toSet, copy: false);
                                 break;
                             }
-                            catch (ExternalException ex) when (ex.ErrorCode == unchecked((int)0x800401D0))
+                            catch (ExternalException ex) when (ex.ErrorCode == unchecked((int)0x800401D0) && attempt < 9)
                             {
                                 Thread.Sleep(10);
                             }

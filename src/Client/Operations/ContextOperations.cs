@@ -52,8 +52,12 @@ internal class ContextOperations
                         return;
                     }
 
-                    cancellationTokenSource?.Dispose();
-                    cancellationTokenSource = new CancellationTokenSource();
+                    // A running operation keeps its token until a cancel has used it.
+                    if (cancellationTokenSource == null || cancellationTokenSource.IsCancellationRequested)
+                    {
+                        cancellationTokenSource?.Dispose();
+                        cancellationTokenSource = new CancellationTokenSource();
+                    }
                     CancellationToken token = cancellationTokenSource.Token;
 
                     List<Item>? items = null;

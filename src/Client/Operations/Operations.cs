@@ -60,9 +60,9 @@ namespace Belmetra.Client.Operations {
                 }
                 else if (action.StartsWith("ctx")) {
                     // Run contextOperations in a dedicated STA thread.
-                    var thread = new Thread(async () => {
+                    var thread = new Thread(() => {
                         try {
-                            await contextOperations.Dispatch(tab, json, outlookHealthManager);
+                            contextOperations.Dispatch(tab, json, outlookHealthManager).GetAwaiter().GetResult();
                         } catch (Exception exception) {
                             Logger.Error("Error in ctx operation", exception);
                         }

@@ -34,7 +34,8 @@ public class OutlookFolderCache
         }
         catch
         {
-            // ignored
+            // A failed walk is not cached, so the next lookup tries again.
+            return null;
         }
 
         _folderEntryIdCache[cacheKey] = null;

@@ -10,6 +10,7 @@ namespace Belmetra.Client.Operations;
 internal class TooltipMenuOperations
 {
     private static NotifyIcon? ni;
+    private static EventHandler? balloonTipClicked;
     private LogWindow? logWindow;
     private readonly MainWindow mainWindow;
 
@@ -78,8 +79,9 @@ internal class TooltipMenuOperations
         ni.BalloonTipText = text;
         ni.BalloonTipIcon = ToolTipIcon.Info;
         ni.ShowBalloonTip(5000);
-        if (callback != null)
-            ni.BalloonTipClicked += (sender, e) => { callback(); };
+        ni.BalloonTipClicked -= balloonTipClicked;
+        balloonTipClicked = (sender, e) => { callback?.Invoke(); };
+        ni.BalloonTipClicked += balloonTipClicked;
     }
 
     private void MenuOpen_Click(object sender, EventArgs e)
