@@ -131,7 +131,6 @@ namespace Belmetra.Client.Webview
             });
         }
 
-
         /// <summary>Blocks until server's /up returns a success status, trying once a second with no attempt limit.</summary>
         public static void WaitUntilUp(string server)
         {
