@@ -87,7 +87,7 @@ namespace Belmetra
             }
         }
 
-        private void toolStripComboBox1_KeyDown(object sender, KeyEventArgs e)
+        private void cbSearch_KeyDown(object sender, KeyEventArgs e)
         {
             try
             {
@@ -113,7 +113,7 @@ namespace Belmetra
             }
         }
 
-        private void toolStripComboBox1_KeyPress(object sender, KeyPressEventArgs e)
+        private void cbSearch_KeyPress(object sender, KeyPressEventArgs e)
         {
             //prevent user from pressing enter "ding!"
             if (e.KeyChar == '\r' || e.KeyChar == '\n')
@@ -125,7 +125,7 @@ namespace Belmetra
         private void toolStrip1_Resize(object sender, EventArgs e)
         {
             int buttonWidth = (this.btnSearch.Size.Width + this.btnConversation.Size.Width + this.btnTopic.Size.Width +3*10);
-            //resize the InputPad based on the width of the tool strip
+            //resize the search box based on the width of the tool strip
             this.cbSearch.Size = new System.Drawing.Size((this.toolStrip1.Size.Width - buttonWidth),
                 this.cbSearch.Size.Height);
         }
@@ -163,8 +163,7 @@ namespace Belmetra
 
         public void ExecuteSearch()
         {
-            string cbSearchText = this.cbSearch.Text;
-            ExecuteSearch(cbSearchText);
+            ExecuteSearch(this.cbSearch.Text);
         }
 
         public void ExecuteSearch(string query)
@@ -211,24 +210,24 @@ namespace Belmetra
             try
             {
                 string Topic = null;
-                object inspector = this.selectedItem();
-                if (inspector != null)
+                object selectedItem = this.selectedItem();
+                if (selectedItem != null)
                 {
-                    var appointmentItem = inspector as AppointmentItem;
+                    var appointmentItem = selectedItem as AppointmentItem;
                     if (appointmentItem != null)
                     {
                         Topic = appointmentItem.Subject;
                     }
                     else
                     {
-                        var mailItem = inspector as MailItem;
+                        var mailItem = selectedItem as MailItem;
                         if (mailItem != null)
                         {
                             Topic = mailItem.Subject;
                         }
                     }
-                    if (Marshal.IsComObject(inspector))
-                        Marshal.ReleaseComObject(inspector);
+                    if (Marshal.IsComObject(selectedItem))
+                        Marshal.ReleaseComObject(selectedItem);
                 }
                 if (Topic != null)
                 {
@@ -344,7 +343,7 @@ namespace Belmetra
                     finally
                     {
                         // We check if the given object is type of a
-                        // COM object, and the rleease it.
+                        // COM object, and then release it.
                         if (selectedItem != null && Marshal.IsComObject(selectedItem))
                             Marshal.ReleaseComObject(selectedItem);
                     }
@@ -459,8 +458,8 @@ namespace Belmetra
             this.cbSearch.Padding = new System.Windows.Forms.Padding(5, 0, 0, 0);
             this.cbSearch.Size = new System.Drawing.Size(130, 25);
             this.cbSearch.Text = DEFAULT_TEXT;
-            this.cbSearch.KeyDown += new KeyEventHandler(this.toolStripComboBox1_KeyDown);
-            this.cbSearch.KeyPress += new KeyPressEventHandler(this.toolStripComboBox1_KeyPress);
+            this.cbSearch.KeyDown += new KeyEventHandler(this.cbSearch_KeyDown);
+            this.cbSearch.KeyPress += new KeyPressEventHandler(this.cbSearch_KeyPress);
             // 
             // btnSearch
             // 

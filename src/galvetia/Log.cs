@@ -14,27 +14,27 @@ namespace galvetia
         public static void Info(string? text, Exception ee)
         {
             Console.WriteLine(text + ee);
-            StreamWriter? o = null;
+            StreamWriter? writer = null;
             try
             {
                 // The second argument appends to the existing file or creates a new one.
-                o = new StreamWriter(GetLogFile(), true);
-                var s = DateTime.Now.ToString("HH:mm:ss");
-                o.WriteLine(s + ": " + text);
+                writer = new StreamWriter(GetLogFile(), true);
+                var time = DateTime.Now.ToString("HH:mm:ss");
+                writer.WriteLine(time + ": " + text);
                 if (ee != null)
                 {
-                    o.Write(ee);
-                    o.Write(ee.StackTrace);
+                    writer.Write(ee);
+                    writer.Write(ee.StackTrace);
                 }
             }
-            catch (Exception exxx)
+            catch (Exception ex)
             {
-                Console.WriteLine($"Error writing log {exxx}");
+                Console.WriteLine($"Error writing log {ex}");
             }
             finally
             {
                 // Closing in finally releases the file even when a write fails.
-                if (o != null) o.Close();
+                if (writer != null) writer.Close();
             }
         }
 
@@ -51,10 +51,10 @@ namespace galvetia
         static string? path;
         static string GetLogFile()
         {
-            var d = Path.GetTempPath();
+            var tempFolder = Path.GetTempPath();
 
-            Directory.CreateDirectory(d);
-            path = Path.Combine(d, "lu_log.txt");
+            Directory.CreateDirectory(tempFolder);
+            path = Path.Combine(tempFolder, "lu_log.txt");
 
             if (File.Exists(path))
             {
@@ -68,9 +68,9 @@ namespace galvetia
                         File.Delete(path);
                     }
                 }
-                catch (Exception exx)
+                catch (Exception ex)
                 {
-                    Console.WriteLine($"Error deleting log {path}: {exx}");
+                    Console.WriteLine($"Error deleting log {path}: {ex}");
                 }
             }
             return path;
