@@ -122,7 +122,7 @@ namespace Belmetra.Client
             }
         }
 
-        public Task Open(bool openContainingMail, ItemlAction action)
+        public Task Open(bool openContainingMail, ItemAction action)
         {
             tab.Progress(operation, items.Count, 0, items.Count == 1 ? items[0].name : null);
             try
@@ -154,7 +154,7 @@ namespace Belmetra.Client
 
                                 if (filePath != null && File.Exists(filePath) && string.IsNullOrEmpty(range))
                                 {
-                                    if (action == ItemlAction.Delete)
+                                    if (action == ItemAction.Delete)
                                     {
                                         try
                                         {
@@ -175,7 +175,7 @@ namespace Belmetra.Client
                                     }
                                     // File handled - don't add to itemsToDo
                                 }
-                                else if (action == ItemlAction.Delete && filePath != null)
+                                else if (action == ItemAction.Delete && filePath != null)
                                 {
                                     // File doesn't exist locally - log but don't try to delete from server
                                     Logger.Info("File not found for deletion: " + filePath);
@@ -352,7 +352,7 @@ namespace Belmetra.Client
                 }
 
                 // handle remaining items via download
-                if (action != ItemlAction.Delete)
+                if (action != ItemAction.Delete)
                 {
                     List<string> emailFiles = new List<string>();
                     for (int i = 0; i < itemsToDo.Count; i++)
@@ -375,7 +375,7 @@ namespace Belmetra.Client
                         {
                             Base.Start(file);
                             // Handle email actions with proper timing for Outlook
-                            if (action != ItemlAction.Open)
+                            if (action != ItemAction.Open)
                             {
                                 bool succeeded = false;
                                 foreach (int waitMs in new[] { 500, 750, 1000 })

@@ -127,26 +127,26 @@ internal class ContextOperations
                             "ctxReplyAll".Equals(action) || "ctxForward".Equals(action) || "ctxDelete".Equals(action))
                         {
 
-                            ItemlAction itemAction = ItemlAction.None;
+                            ItemAction itemAction = ItemAction.None;
 
                             if ("ctxReply".Equals(action))
                             {
-                                itemAction = ItemlAction.Reply;
+                                itemAction = ItemAction.Reply;
                             }
 
                             if ("ctxReplyAll".Equals(action))
                             {
-                                itemAction = ItemlAction.ReplyAll;
+                                itemAction = ItemAction.ReplyAll;
                             }
 
                             if ("ctxForward".Equals(action))
                             {
-                                itemAction = ItemlAction.Forward;
+                                itemAction = ItemAction.Forward;
                             }
 
                             if ("ctxDelete".Equals(action))
                             {
-                                itemAction = ItemlAction.Delete;
+                                itemAction = ItemAction.Delete;
                             }
 
                             await ops.Open("ctxOpenMail".Equals(action), itemAction);
@@ -224,7 +224,7 @@ internal class ContextOperations
                     try
                     {
                         OutlookClient.open(pidTagEntryId, pidTagStoreEntryId, tab, title, type,
-                            recipient, ItemlAction.None, null, null, null, null, null, token);
+                            recipient, ItemAction.None, null, null, null, null, null, token);
                     }
                     catch (Exception e)
                     {

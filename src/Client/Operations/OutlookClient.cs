@@ -54,7 +54,7 @@ internal static class OutlookClient
     }
 
     public static bool open(string entryId, string storeEntryId, WebViewTab tab, string title, string type, string recipient,
-        ItemlAction action, string containerFile, string path, string url, OutlookFolderCache folderCache,
+        ItemAction action, string containerFile, string path, string url, OutlookFolderCache folderCache,
         OutlookHealthManager healthManager, CancellationToken token)
     {
         var started = DateTime.UtcNow;
@@ -83,9 +83,9 @@ internal static class OutlookClient
         }
     }
 
-    public static void Action(ItemlAction action, CancellationToken token)
+    public static void Action(ItemAction action, CancellationToken token)
     {
-        if (action == ItemlAction.None || action == ItemlAction.Open)
+        if (action == ItemAction.None || action == ItemAction.Open)
         {
             return;
         }
@@ -174,23 +174,23 @@ internal static class OutlookClient
     }
 
     /// <summary>Shows or acts on a mail or appointment; false for any other item.</summary>
-    private static bool Apply(object item, ItemlAction action)
+    private static bool Apply(object item, ItemAction action)
     {
         if (item is MailItem mail)
         {
             switch (action)
             {
-                case ItemlAction.Reply: mail.Reply().Display(); break;
-                case ItemlAction.ReplyAll: mail.ReplyAll().Display(); break;
-                case ItemlAction.Forward: mail.Forward().Display(); break;
-                case ItemlAction.Delete: mail.Delete(); break;
+                case ItemAction.Reply: mail.Reply().Display(); break;
+                case ItemAction.ReplyAll: mail.ReplyAll().Display(); break;
+                case ItemAction.Forward: mail.Forward().Display(); break;
+                case ItemAction.Delete: mail.Delete(); break;
                 default: mail.Display(); break;
             }
             return true;
         }
         else if (item is AppointmentItem appointment)
         {
-            if (action == ItemlAction.Delete)
+            if (action == ItemAction.Delete)
                 appointment.Delete();
             else
                 appointment.Display();

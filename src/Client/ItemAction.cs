@@ -1,6 +1,6 @@
 namespace Belmetra.Client
 {
-    public enum ItemlAction
+    public enum ItemAction
     {
         None,
         Reply,
