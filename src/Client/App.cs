@@ -97,7 +97,7 @@ namespace Belmetra.Client
 
             if (!string.IsNullOrEmpty(runningArgs.Command))
             {
-                if (runningArgs.Command == "settings")
+                if (runningArgs.Command == COMMAND_SETTINGS)
                 {
                     mainWindow.ShowSettings();
                 }
@@ -182,8 +182,8 @@ namespace Belmetra.Client
             Logger.Info("Starting in wizard mode " + wizard.ToString());
 
             BeforeInitializeComponents();
-            AppDomain.CurrentDomain.UnhandledException += (s, y) => { dumpeUncaught(y.ExceptionObject); };
-            TaskScheduler.UnobservedTaskException += (s, ar) => { dumpeUncaught(ar.Exception); ar.SetObserved(); };
+            AppDomain.CurrentDomain.UnhandledException += (s, y) => { dumpUncaught(y.ExceptionObject); };
+            TaskScheduler.UnobservedTaskException += (s, ar) => { dumpUncaught(ar.Exception); ar.SetObserved(); };
 
             Logger.Info("OnStartup");
 
@@ -229,7 +229,7 @@ namespace Belmetra.Client
 
         }
 
-        private static void dumpeUncaught(object e)
+        private static void dumpUncaught(object e)
         {
             try
             {

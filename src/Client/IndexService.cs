@@ -150,23 +150,23 @@ namespace Belmetra.Client
             if (!App.IsDebug())
             {
 
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                this.indexPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                var indexListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                indexListener.Start();
+                this.indexPort = ((System.Net.IPEndPoint)indexListener.LocalEndpoint).Port;
 
 
-                var listener1 = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener1.Start();
-                this.previewPort = ((System.Net.IPEndPoint)listener1.LocalEndpoint).Port;
+                var previewListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                previewListener.Start();
+                this.previewPort = ((System.Net.IPEndPoint)previewListener.LocalEndpoint).Port;
 
-                var listener2 = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener2.Start();
-                this.processPort = ((System.Net.IPEndPoint)listener2.LocalEndpoint).Port;
+                var processListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                processListener.Start();
+                this.processPort = ((System.Net.IPEndPoint)processListener.LocalEndpoint).Port;
 
 
-                listener.Stop();
-                listener1.Stop();
-                listener2.Stop();
+                indexListener.Stop();
+                previewListener.Stop();
+                processListener.Stop();
             }
             else
             {

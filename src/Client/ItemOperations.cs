@@ -343,9 +343,9 @@ namespace Belmetra.Client
                             tab.Progress(operation, items.Count, complete, item.name);
                         }
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        Logger.Error("Error getting doc ", ex3);
+                        Logger.Error("Error getting doc ", ex);
                         itemsToDo.Add(item);
                     }
 
@@ -872,15 +872,15 @@ namespace Belmetra.Client
             string? tempFile = null; // Track temp file for cleanup
             try
             {
-                SaveFileDialog saveFileDialog1 = new SaveFileDialog();
-                saveFileDialog1.FileName = "Belmetra Archive";
-                saveFileDialog1.DefaultExt = ".zip";
-                saveFileDialog1.Filter = "Zip Files(.zip)|*.zip";
+                SaveFileDialog saveFileDialog = new SaveFileDialog();
+                saveFileDialog.FileName = "Belmetra Archive";
+                saveFileDialog.DefaultExt = ".zip";
+                saveFileDialog.Filter = "Zip Files(.zip)|*.zip";
 
-                if (saveFileDialog1.ShowDialog() == true)
+                if (saveFileDialog.ShowDialog() == true)
                 {
                     tab.Progress(operation, PROGRESS_DOWNLOAD_END, 1);
-                    tempFile = saveFileDialog1.FileName;
+                    tempFile = saveFileDialog.FileName;
                     if (File.Exists(tempFile))
                     {
                         // Zip.Open with write mode would throw if we don't delete the file

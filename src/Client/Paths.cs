@@ -142,7 +142,7 @@ namespace Belmetra.Client
             // Written on every construction, so the registry holds the log folder from the most
             // recent resolution.
             Base.SetRegistryValue("LogPath", logPath);
-            Logger.Info((("Initializing with paths \n") + ("dataPath " + dataPath + " \n") + ("indexPath " + indexPath + "\n") + ("logPath " + logPath + "\n") + ("settingsPath " + settingsPath + " \n") + ("installPath " + installPath + " \n") + ("indexExePath " + indexExePath + " \n") + ("uiPath " + uiPath + "  \n")));
+            Logger.Info("Initializing with paths \n" + "dataPath " + dataPath + " \n" + "indexPath " + indexPath + "\n" + "logPath " + logPath + "\n" + "settingsPath " + settingsPath + " \n" + "installPath " + installPath + " \n" + "indexExePath " + indexExePath + " \n" + "uiPath " + uiPath + "  \n");
             // Cleanup runs on a background thread at lowest priority. It does not hold up
             // construction and does not keep the process alive at exit.
             if (Base.IsFatClient()) new Thread(() => {
@@ -162,15 +162,15 @@ namespace Belmetra.Client
             {
                 return false;
             }
-            bool equals = File.Exists(settingsPath);
-            if (equals)
+            bool configured = File.Exists(settingsPath);
+            if (configured)
             {
-                equals = Base.GetRegistryValue("Wizard") != null;
-                Logger.Info(((("Checking Wizard " + settingsPath + " found file but parse extenseions: ") + equals)));
+                configured = Base.GetRegistryValue("Wizard") != null;
+                Logger.Info("Checking Wizard " + settingsPath + " found file but parse extenseions: " + configured);
             }
             Base.SetPathRegistry("Wizard", "true");
-            Logger.Info(((("Checking Wizard " + settingsPath + ": ") + equals)));
-            return !equals && !App.IsDebug();
+            Logger.Info("Checking Wizard " + settingsPath + ": " + configured);
+            return !configured && !App.IsDebug();
         }
 
         public void SetSettingsLocation(String location)
@@ -201,11 +201,11 @@ namespace Belmetra.Client
         {
             try
             {
-                var file = new System.Text.RegularExpressions.Regex("tomcat.\\d+");
+                var regex = new System.Text.RegularExpressions.Regex("tomcat.\\d+");
                 string[] names = Directory.GetDirectories(dataPath);
                 foreach (String name in names)
                 {
-                    if (file.IsMatch(name))
+                    if (regex.IsMatch(name))
                     {
                         try
                         {
@@ -218,7 +218,7 @@ namespace Belmetra.Client
                         }
                     }
                 }
-                file = new System.Text.RegularExpressions.Regex("tomcat-docbase.\\d+.\\d+");
+                regex = new System.Text.RegularExpressions.Regex("tomcat-docbase.\\d+.\\d+");
             }
             catch (Exception e)
             {
@@ -271,11 +271,11 @@ namespace Belmetra.Client
             try
             {
                 Logger.Info("Deleting " + folder + " with " + pattern);
-                var file = new System.Text.RegularExpressions.Regex(pattern);
+                var regex = new System.Text.RegularExpressions.Regex(pattern);
                 string[] names = Directory.GetDirectories(folder);
                 foreach (String name in names)
                 {
-                    if (file.IsMatch(name))
+                    if (regex.IsMatch(name))
                     {
                         try
                         {

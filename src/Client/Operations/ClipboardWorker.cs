@@ -69,9 +69,9 @@ public static class ClipboardWorker
                             }
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        lastError = ex2;
+                        lastError = ex;
                     }
 
                     tab?.Message("ctxCopy", lastError is not null);

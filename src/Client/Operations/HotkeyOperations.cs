@@ -102,16 +102,16 @@ namespace Belmetra.Client.Operations {
             if (!IsModifierKey(e.Key) && _heldNonModifierKeys > 0)
                 _heldNonModifierKeys--;
 
-            var diff = Environment.TickCount;
+            var now = Environment.TickCount;
 
-            var delta = diff - lastKeyPressTime;
-            lastKeyPressTime = diff;
+            var delta = now - lastKeyPressTime;
+            lastKeyPressTime = now;
 
 
             if (LOG_KEYS) {
-                var lastCtrltDelta = diff - lastCtrlPressTime;
-                var lastShiftDelta = diff - lastShiftPressTime;
-                Console.WriteLine($"Key {e.Key}  Modifier {e.Modifier} Delta  {delta} lastCtrltDelta {lastCtrltDelta} lastShiftDelta {lastShiftDelta}");
+                var lastCtrlDelta = now - lastCtrlPressTime;
+                var lastShiftDelta = now - lastShiftPressTime;
+                Console.WriteLine($"Key {e.Key}  Modifier {e.Modifier} Delta  {delta} lastCtrlDelta {lastCtrlDelta} lastShiftDelta {lastShiftDelta}");
             }
 
             if (delta <= IGNORE_KEY_THRESHOLD) {
@@ -135,7 +135,7 @@ namespace Belmetra.Client.Operations {
             }
 
             if (hotkey == "shiftshift" && (e.Key is Key.LeftShift or Key.RightShift) && e.Modifier is ModifierKeys.None or ModifierKeys.Shift && _heldNonModifierKeys == 0) {
-                if (diff - lastShiftPressTime <= DOUBLE_PRESS_THRESHOLD && e.Key == lastTapKey) {
+                if (now - lastShiftPressTime <= DOUBLE_PRESS_THRESHOLD && e.Key == lastTapKey) {
                     //First key of double-press has been pressed
                     Logger.Info($"2xShift Key {e.Key}:{e.Modifier} ctrl {lastShiftPressTime}");
                     lastShiftPressTime = 0;
@@ -144,15 +144,15 @@ namespace Belmetra.Client.Operations {
                 }
                 else {
                     lastTapKey = e.Key;
-                    lastShiftPressTime = diff;
+                    lastShiftPressTime = now;
                 }
             }
             else if (hotkey == "ctrlctrl" && (e.Key is Key.LeftCtrl or Key.RightCtrl) && e.Modifier is ModifierKeys.None or ModifierKeys.Control && _heldNonModifierKeys == 0) {
-                var lastCtrltDelta = diff - lastCtrlPressTime;
+                var lastCtrlDelta = now - lastCtrlPressTime;
                 if (LOG_KEYS) {
-                    Console.WriteLine($"Key {e.Key}  Modifier {e.Modifier} Delta {lastCtrltDelta} LastTap {lastTapKey}");
+                    Console.WriteLine($"Key {e.Key}  Modifier {e.Modifier} Delta {lastCtrlDelta} LastTap {lastTapKey}");
                 }
-                if (lastCtrltDelta <= DOUBLE_PRESS_THRESHOLD && e.Key == lastTapKey) {
+                if (lastCtrlDelta <= DOUBLE_PRESS_THRESHOLD && e.Key == lastTapKey) {
                     //First key of double-press has been pressed
                     Logger.Info($"2xCtrl Key {e.Key}:{e.Modifier} ctrl {lastCtrlPressTime}");
                     lastCtrlPressTime = 0;
@@ -161,12 +161,12 @@ namespace Belmetra.Client.Operations {
                 }
                 else {
                     lastTapKey = e.Key;
-                    lastCtrlPressTime = diff;
+                    lastCtrlPressTime = now;
                 }
 
             }
             else if (hotkey == "altalt" && ((e.Key is Key.LeftAlt or Key.RightAlt) && e.Modifier is ModifierKeys.None or ModifierKeys.Alt) && _heldNonModifierKeys == 0) {
-                var lastAltDelta = diff - lastAltPressTime;
+                var lastAltDelta = now - lastAltPressTime;
                 if (LOG_KEYS) {
                     Console.WriteLine($"Key {e.Key}  Modifier {e.Modifier} Delta {lastAltDelta} LastTap {lastTapKey}");
                 }
@@ -179,7 +179,7 @@ namespace Belmetra.Client.Operations {
                 }
                 else {
                     lastTapKey = e.Key;
-                    lastAltPressTime = diff;
+                    lastAltPressTime = now;
                 }
             }
             else {
