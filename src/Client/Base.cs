@@ -286,9 +286,9 @@ namespace Belmetra.Client
             SetRegistryValue(HKEY_CURRENT_USER, PATH, key, value);
         }
 
-        internal static string GetPathRegistry(string constvar)
+        internal static string GetPathRegistry(string valueName)
         {
-            var val = GetRegistryValue(constvar);
+            var val = GetRegistryValue(valueName);
             if (val == null)
             {
                 return null;
@@ -525,7 +525,7 @@ namespace Belmetra.Client
         {
             try
             {
-                var val = Registry.GetValue((root + path), valueName, (object)null);
+                var val = Registry.GetValue(root + path, valueName, null);
                 if (!empty(val))
                 {
                     return val;
@@ -673,9 +673,9 @@ namespace Belmetra.Client
         internal static bool IsVersionUpdate()
         {
             var versionFile = Path.Combine(GetPaths().dataPath, "belmetra.version");
-            var lastStartVerion = File.Exists(versionFile) ? File.ReadAllText(versionFile) : null;
+            var lastStartVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile) : null;
             var currVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            if (lastStartVerion != currVersion)
+            if (lastStartVersion != currVersion)
             {
                 File.WriteAllText(versionFile, currVersion);
                 return true;
@@ -969,9 +969,7 @@ namespace Belmetra.Client
                 aes.Padding = PaddingMode.PKCS7;
 
                 using var decryptor = aes.CreateDecryptor();
-                var decryptedBytes = decryptor.TransformFinalBlock(cipherText, 0, cipherText.Length);
-
-                return decryptedBytes;
+                return decryptor.TransformFinalBlock(cipherText, 0, cipherText.Length);
             }
             catch (CryptographicException ex)
             {

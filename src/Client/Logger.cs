@@ -50,7 +50,7 @@ namespace Belmetra.Client
         {
             if (ex != null)
             {
-                string message = belmetraLogger.Error(text, ex);
+                belmetraLogger.Error(text, ex);
                 return;
             }
             else

@@ -34,7 +34,7 @@ namespace Belmetra.Client
 		private readonly bool showWindow;
 		private readonly bool monitor;
 		private readonly Log.LogEventType logEventType;
-		private Action OnPortRecevied;
+		private Action OnPortReceived;
 		private IndexServiceApi api;
 		private bool isPreview;
 		private bool isIndex;
@@ -168,7 +168,7 @@ namespace Belmetra.Client
         	{
 				var identity = WindowsIdentity.GetCurrent();
 				sid = identity.User.ToString();
-				user = identity.Name.ToString();
+				user = identity.Name;
 				foreach (var g in identity.Groups)
 				{
 					var account = g.Translate(typeof(NTAccount)).Value;
@@ -183,7 +183,6 @@ namespace Belmetra.Client
         		}
         	}
 
-        	string actualUser = user;
 			Paths p = Base.GetPaths();
 
             var runtimeProfile = Base.GetRegistryValue("RuntimeProfile");
@@ -192,7 +191,7 @@ namespace Belmetra.Client
 			}
 
 			add(process, "com.belmetra.client.sid", sid);
-			add(process, "com.belmetra.client.user", Base.empty(actualUser) ? user : actualUser);
+			add(process, "com.belmetra.client.user", user);
 			add(process, "com.belmetra.client.groups", tokenSids);
 			
 
@@ -327,7 +326,7 @@ namespace Belmetra.Client
 
 		internal void onPortReceived(Action p)
 		{
-			this.OnPortRecevied = p;
+			this.OnPortReceived = p;
 		}
 
 		Thread monitorThread;

@@ -96,14 +96,12 @@ namespace Belmetra.Client.Log
                 }
                 else if (tabControl.SelectedIndex == 6 && indexService != null)
                 {
-                    var stack = await indexService.GetStack(IndexService.ServiceType.Preview);
-                    Display(stack);
+                    Display(await indexService.GetStack(IndexService.ServiceType.Preview));
                     return;
                 }
                 else if (tabControl.SelectedIndex == 7 && indexService != null)
                 {
-                    var stack = await indexService.GetStack(IndexService.ServiceType.Process);
-                    Display(stack);
+                    Display(await indexService.GetStack(IndexService.ServiceType.Process));
                     return;
                 }
                 else
@@ -147,7 +145,6 @@ namespace Belmetra.Client.Log
                     if (logItem.Source == logId || logId == null)
                     {
                         log += logItem.Message + Environment.NewLine;
-                        var stack = logItem.Stack;
                     }
                 Log.Text = log;
             }
@@ -162,7 +159,7 @@ namespace Belmetra.Client.Log
             webView.ShowDevTools();
         }
 
-         async void Button_Click(object sender, RoutedEventArgs e)
+        async void Button_Save_Click(object sender, RoutedEventArgs e)
         {
             SaveButton.IsEnabled = false;
             try

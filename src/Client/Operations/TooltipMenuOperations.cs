@@ -150,7 +150,7 @@ internal class TooltipMenuOperations
             + "Settings: " + Base.GetPaths().settingsPath + "\n"
             + "Index: " + Base.GetPaths().indexPath + "\n"
             + (Base.IsFatClient() ? "" : (Base.GetServerUrl() + "\n"));
-        var showMessageBox = System.Windows.MessageBox.Show(about, "About", MessageBoxButton.OK, MessageBoxImage.Information,
+        System.Windows.MessageBox.Show(about, "About", MessageBoxButton.OK, MessageBoxImage.Information,
             MessageBoxResult.OK);
     }
 
