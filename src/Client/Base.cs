@@ -293,20 +293,20 @@ namespace Belmetra.Client
             {
                 return null;
             }
-            var vc = val.ToString();
+            var path = val.ToString();
             try
             {
-                vc = vc.Replace("appdata_local", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-                vc = vc.Replace("appdata_roaming", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-                vc = vc.Replace("appdata_common", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-                vc = vc.Replace("mydocuments", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
-                return Environment.ExpandEnvironmentVariables(vc);
+                path = path.Replace("appdata_local", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                path = path.Replace("appdata_roaming", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+                path = path.Replace("appdata_common", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+                path = path.Replace("mydocuments", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+                return Environment.ExpandEnvironmentVariables(path);
             }
             catch (Exception ex)
             {
                 Logger.Error("Error getting Registry path", ex);
             }
-            return vc;
+            return path;
         }
 
         public static string GetActivationCode()

@@ -151,8 +151,6 @@ namespace Belmetra.Client
 			{
 				return;
 			}
-			var sw = new Stopwatch();
-			sw.Start();
 			var process = new Process();
 
 			process.StartInfo.FileName = Base.GetPaths().indexExePath;
